@@ -33,7 +33,7 @@ namespace MHXboxLib
 			ftp = new FTPClient ( IP, Port );
 			ftp.Login ( UserName, Password );
 			ftp.System();
-			ftp.TransferType = FTPTransferType.Binary;
+			ftp.TransferType = FTPTransferType.BINARY;
 			ftp.ConnectMode = FTPConnectMode.PASV;
 			string serverVersion = ftp.System();
 

@@ -4,10 +4,6 @@ using System.IO;
 
 namespace MHXboxLib
 {
-    public delegate void WritingFile(string fileName, long fileBytes, long totalFileBytes);
-    public delegate void StartProcessWritingFile(string fileName);
-    public delegate void StartProcessOfItem(int itemNr, int numberOfItems);
-
     public class XisoCreateClass
     {
         private const string HEADERDATA = "MICROSOFT*XBOX*MEDIA"; /* Header Data */
@@ -290,6 +286,9 @@ namespace MHXboxLib
             for (int i = 0; i < directoryList.Count; i++)
             {
                 MHXisoFileEntry item = directoryList[i];
+                // An item's data starts where the stream ends, after all that its elder siblings
+                // and their subfolders wrote.
+                nextAvailableSector = xisofs.Position / 2048;
 
                 xiso.LNode = 0;
                 xiso.RNode = item.RNode;

@@ -1,4 +1,4 @@
-namespace XboxCommander
+namespace MHXboxLib
 {
 	//Event-Argument für das Löschvorgang
     public class DeleteEventArgs
