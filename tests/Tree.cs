@@ -20,12 +20,12 @@ static class Tree
 	}
 
 	/// <summary>
-	/// parent/game: "data" with files and a subfolder, then "default.xbe" after it, an empty
+	/// parent/name: "data" with files and a subfolder, then "default.xbe" after it, an empty
 	/// folder and an empty file.
 	/// </summary>
-	public static string MakeGame(string parent)
+	public static string MakeGame(string parent, string name = "game")
 	{
-		string game = Path.Combine(parent, "game");
+		string game = Path.Combine(parent, name);
 		Directory.CreateDirectory(Path.Combine(game, "data", "maps"));
 		Directory.CreateDirectory(Path.Combine(game, "empty"));
 		File.WriteAllBytes(Path.Combine(game, "data", "big.bin"), Bytes(5000, 1));

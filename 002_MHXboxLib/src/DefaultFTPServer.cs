@@ -312,7 +312,7 @@ namespace MHXboxLib
 
 		public override void MoveToParentDirectory()
 		{
-			// Not implemented on this FTPServer
+			_client.Chdir("..");
 		}
 
 		public override string CurrentDirectory()
@@ -462,6 +462,7 @@ namespace MHXboxLib
 
 		public override void UploadDirectory(string path)
 		{
+			_aborted = false;
 			_uploadingTotalOfItems = 0;
 			_uploadedItems = 1;
 
@@ -481,7 +482,12 @@ namespace MHXboxLib
 
 		public override void UploadDirectories(string[] directories)
 		{
-			// not implemented
+			foreach (string directory in directories)
+			{
+				UploadDirectory(directory);
+				if (_aborted)
+					return;
+			}
 		}
 
 		public override void ChangeDir ( string path )
@@ -510,7 +516,8 @@ namespace MHXboxLib
 		}
 
 		/// <summary>
-		/// Nothing in this class clears the flag, so it stays set for later transfers too.
+		/// Stops the running directory transfer before its next item; the next one starts
+		/// unaborted.
 		/// </summary>
 		public override void Abort()
 		{
@@ -553,6 +560,7 @@ namespace MHXboxLib
 			this._client.OnDownloadingFile+=new DownloadingFile(Client_OnDownloadingFile);
 
 			// The total stays 0, so progress events from this path report 0 as the total.
+			this._aborted = false;
 			this._uploadingTotalOfItems = 0;
 			this._uploadedItems = 1;
 			DoDownloadDirectory(path, saveTo);

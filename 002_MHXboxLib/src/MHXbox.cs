@@ -154,8 +154,7 @@ namespace MHXboxLib
 
 
 		/// <summary>
-		/// Children are removed first so each directory is empty when it is removed. This event
-		/// carries zeros instead of the totals.
+		/// Children are removed first so each directory is empty when it is removed.
 		/// </summary>
 		public void DoDeleteDirectory(string path)
 		{
@@ -179,7 +178,7 @@ namespace MHXboxLib
 			}
 
 			if(this.OnDeletingDirectory !=null) 
-				this.OnDeletingDirectory(new DeleteEventArgs(path, 0, 0, 0)); // raise deleting directory event
+				this.OnDeletingDirectory(new DeleteEventArgs(path, m_totalNrOfDirectories, m_totalNrOfFiles, m_currentItem)); // raise deleting directory event
 
 			server.DeleteDirectory(path);
 			
@@ -243,10 +242,20 @@ namespace MHXboxLib
 			server.OnWritingFile+=OnWritingFile;
 
 			server.UploadDirectory(path);
+
+			server.OnStartProcessItem-=OnStartProcessItem;
+			server.OnWritingFile-=OnWritingFile;
 		}
 
 		public void UploadDirectories(string[] directories)
 		{
+			server.OnStartProcessItem+=OnStartProcessItem;
+			server.OnWritingFile+=OnWritingFile;
+
+			server.UploadDirectories(directories);
+
+			server.OnStartProcessItem-=OnStartProcessItem;
+			server.OnWritingFile-=OnWritingFile;
 		}
 
 		public void DownloadFile(string fileName, string localFileName)
@@ -254,6 +263,8 @@ namespace MHXboxLib
 			server.OnStartProcessItem+=OnStartProcessItem;
 			server.OnDownloadingFile+=OnDownloadingFile;
 			server.DownloadFile(fileName, localFileName);
+			server.OnStartProcessItem-=OnStartProcessItem;
+			server.OnDownloadingFile-=OnDownloadingFile;
 		}
         private void DoDownloadDirectory(string path, string saveTo)
 		{
@@ -324,6 +335,7 @@ namespace MHXboxLib
 			}
 			this.server.OnDownloadingFile+=OnDownloadingFile;
 			DoDownloadDirectory(path, saveTo);
+			this.server.OnDownloadingFile-=OnDownloadingFile;
 		}
 
 		public void Abort()

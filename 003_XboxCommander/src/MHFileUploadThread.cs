@@ -35,6 +35,7 @@ namespace XboxCommander
         {
             uploadTo.OnWritingFile += OnWritingFile;
             uploadTo.UploadFile(fileName);
+            uploadTo.OnWritingFile -= OnWritingFile;
             if (OnFinished != null)
                 OnFinished();
         }
