@@ -62,7 +62,9 @@ namespace TalteVel
             string Ext = fileName.Remove(0, Idx);
             if (Ext == ".exe")
             {
-                GetSysIcon(2);
+                smallIcon = GetSysIcon(2);
+                largeIcon = GetSysIcon(2);
+                return;
             }
 
             // レジストリで拡張子を検索して、アイコンを取得。
