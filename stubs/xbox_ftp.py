@@ -10,7 +10,8 @@ Boost upload: after "SITE BOOST START UPLOAD n", the next n lines on the control
 connection are entries, "D,folder" (with "\" between names below the first) or
 "F,name,size". The reply "227 ... (h1,h2,h3,h4,p1,p2)." names the port that takes the
 bytes of all the files back to back, in list order; each file goes into the folder of
-the last D entry before it, and "226" follows once the last file is in.
+the last D entry before it, and "226" follows once the last file is in. ABOR before
+that ends the boost upload with "426", then answers as for any ABOR.
 
     /usr/bin/python3 stubs/xbox_ftp.py FOLDER PORT [--syst TEXT] [--boost]
 """
@@ -32,6 +33,7 @@ class BoostData(AsyncChat):
         AsyncChat.__init__(self, sock, handler.ioloop)
         self.set_terminator(None)
         self.handler, self.files = handler, []
+        handler.boost_data = self
         folder = handler.fs.root
         for entry in entries:
             kind, rest = entry.split(",", 1)
@@ -86,6 +88,7 @@ class BoostPort(Acceptor):
 class XboxHandler(FTPHandler):
     syst = "UNIX Type: L8"
     boost = False
+    boost_data = None
     entries_left = 0
     proto_cmds = dict(proto_cmds)
     proto_cmds["SITE FREEROOTSPACEDISABLE"] = dict(
@@ -109,6 +112,12 @@ class XboxHandler(FTPHandler):
             self.respond("200 Send the %d entries." % self.entries_left)
         else:
             self.respond("200 Boost mode supported.")
+
+    def ftp_ABOR(self, line):
+        if self.boost_data and self.boost_data.out:
+            self.boost_data.handle_close()
+            self.respond("426 Boost upload aborted.")
+        FTPHandler.ftp_ABOR(self, line)
 
     def found_terminator(self):
         if not self.entries_left:

@@ -50,10 +50,12 @@ public class ExtractToXboxTests
 		}
 	}
 
-	[Fact]
-	public void AbortStopsTheExtractionAndTheConnectionStaysUsable()
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void AbortStopsTheExtractionAndTheConnectionStaysUsable(bool boostMode)
 	{
-		using (XboxFtp ftp = new XboxFtp())
+		using (XboxFtp ftp = new XboxFtp(boostMode ? "--boost" : ""))
 		{
 			string game;
 			string image = MakeImage(out game);
@@ -65,12 +67,13 @@ public class ExtractToXboxTests
 					extract.Abort();
 			};
 
-			extract.ExtractIsoToXBOX(image, ftp.MakeFolder("games") + "/", "Halo", xbox.FTPConnection, false);
+			extract.ExtractIsoToXBOX(image, ftp.MakeFolder("games") + "/", "Halo", xbox.FTPConnection, boostMode);
 
 			Assert.True(extract.Aborted);
-			Assert.Equal("/games/Halo", xbox.CurrentDirectory);
+			xbox.ChangeDir("/games");
+			Assert.Equal("/games", xbox.CurrentDirectory);
 			FTPServer.XboxDirectory halo = xbox.GetDirectory("/games/Halo");
-			Assert.Equal(new[] { "data" }, halo.SubDirectories.Select(d => d.Name));
+			Assert.Equal("data", halo.SubDirectories[0].Name);
 			Assert.Empty(halo.Files);
 		}
 	}

@@ -559,8 +559,8 @@ namespace MHXboxLib
 		{
 			this._client.OnDownloadingFile+=new DownloadingFile(Client_OnDownloadingFile);
 
-			// The total stays 0, so progress events from this path report 0 as the total.
 			this._aborted = false;
+			// The total stays 0, so progress events from this path report 0 as the total.
 			this._uploadingTotalOfItems = 0;
 			this._uploadedItems = 1;
 			DoDownloadDirectory(path, saveTo);
