@@ -86,6 +86,8 @@ class BoostPort(Acceptor):
 
 
 class XboxHandler(FTPHandler):
+    # Over 75 characters, so that pyftpdlib greets in two lines, as some Xbox servers do.
+    banner = "Xbox FTP stand-in (stubs/xbox_ftp.py): one folder, for user xbox with password xbox."
     syst = "UNIX Type: L8"
     boost = False
     boost_data = None

@@ -26,6 +26,17 @@ public class MHXboxTests
 	}
 
 	[Fact]
+	public void ConnectWithAWrongPasswordThrows()
+	{
+		using (XboxFtp ftp = new XboxFtp())
+		{
+			Exception refused = Assert.ThrowsAny<Exception>(() => new MHXbox().Connect("127.0.0.1", ftp.Port, "xbox", "wrong"));
+
+			Assert.StartsWith("530", refused.Message);
+		}
+	}
+
+	[Fact]
 	public void BrowseListsFoldersAndFilesSortedByName()
 	{
 		using (XboxFtp ftp = new XboxFtp())
