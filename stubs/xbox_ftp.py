@@ -67,6 +67,7 @@ class BoostData(AsyncChat):
     def handle_close(self):
         if self.out:
             self.out.close()
+            self.out = None
         self.close()
 
 
