@@ -4,20 +4,12 @@ using Xunit;
 
 public class DiscImageTests
 {
-	static string MakeImage(out string game)
-	{
-		game = Tree.MakeGame(Tree.NewFolder());
-		string image = game + ".iso";
-		new XisoCreateClass().CreateXiso(image, game);
-		return image;
-	}
-
 	[Fact]
 	public void InfoCountsTheImageAndReadsItsXbe()
 	{
 		string game;
 		XisoInfoClass info = new XisoInfoClass();
-		info.xisofilename = MakeImage(out game);
+		info.xisofilename = Tree.MakeImage(out game);
 		info.xbe = true;
 		info.getfileiniso();
 
@@ -44,7 +36,7 @@ public class DiscImageTests
 	public void ExtractToHddGivesTheTreeBack()
 	{
 		string game;
-		string image = MakeImage(out game);
+		string image = Tree.MakeImage(out game);
 		string output = Tree.NewFolder();
 
 		new XisoExtractClass().ExtractIsoToHDD(image, output, "copy");
@@ -70,7 +62,7 @@ public class DiscImageTests
 	public void AbortStopsExtract()
 	{
 		string game;
-		string image = MakeImage(out game);
+		string image = Tree.MakeImage(out game);
 		string output = Tree.NewFolder();
 		XisoExtractClass extract = new XisoExtractClass();
 		int writes = 0;

@@ -5,20 +5,13 @@ using Xunit;
 
 public class ExtractToXboxTests
 {
-	static string MakeImage(out string game)
-	{
-		game = Tree.MakeGame(Tree.NewFolder());
-		new XisoCreateClass().CreateXiso(game + ".iso", game);
-		return game + ".iso";
-	}
-
 	[Fact]
 	public void ExtractOverItsOwnConnection()
 	{
 		using (XboxFtp ftp = new XboxFtp())
 		{
 			string game;
-			string image = MakeImage(out game);
+			string image = Tree.MakeImage(out game);
 			string events = "";
 			XisoExtractClass extract = new XisoExtractClass();
 			extract.OnConnectingFTP = (ip, port) => events += "connecting " + port;
@@ -39,7 +32,7 @@ public class ExtractToXboxTests
 		using (XboxFtp ftp = new XboxFtp(boostMode ? "--boost" : ""))
 		{
 			string game;
-			string image = MakeImage(out game);
+			string image = Tree.MakeImage(out game);
 			MHXbox xbox = ftp.Connect();
 			Assert.Equal(boostMode, xbox.BoostModeSupported);
 
@@ -58,7 +51,7 @@ public class ExtractToXboxTests
 		using (XboxFtp ftp = new XboxFtp(boostMode ? "--boost" : ""))
 		{
 			string game;
-			string image = MakeImage(out game);
+			string image = Tree.MakeImage(out game);
 			MHXbox xbox = ftp.Connect();
 			XisoExtractClass extract = new XisoExtractClass();
 			extract.OnWritingFile = (name, done, total) =>

@@ -35,6 +35,16 @@ static class Tree
 		return game;
 	}
 
+	/// <summary>
+	/// A disc image of a new game folder, built by XisoCreateClass.
+	/// </summary>
+	public static string MakeImage(out string game)
+	{
+		game = MakeGame(NewFolder());
+		new MHXboxLib.XisoCreateClass().CreateXiso(game + ".iso", game);
+		return game + ".iso";
+	}
+
 	public static byte[] Bytes(int length, int seed)
 	{
 		byte[] bytes = new byte[length];
