@@ -26,20 +26,22 @@ public class FileIconTests : IDisposable
 	[Fact]
 	public void RegisteredExtensionGetsItsIconInBothSizes()
 	{
-		Register(".mhxicon", "mhxicon.file", "some.dll,3");
+		Register(".mhxicon", "mhxicon.file", typeof(FileIconGetter).Assembly.Location + ",3");
 
 		Assert.Equal(new Size(32, 32), FileIconGetter.GetLargeIcon("report.mhxicon").Size);
 		Assert.Equal(new Size(16, 16), FileIconGetter.GetSmallIcon("report.mhxicon").Size);
 	}
 
 	/// <summary>
-	/// The generic icon comes from ExtractIcon, in the large size for both.
+	/// The generic icon comes from ExtractIcon, in the large size for both. A quoted path gives
+	/// ExtractIconEx no file and so no icons.
 	/// </summary>
 	[Theory]
 	[InlineData("README", null)]
 	[InlineData("report.mhxnone", null)]
 	[InlineData("report.mhxicon", null)]
 	[InlineData("report.mhxicon", "some.dll")]
+	[InlineData("report.mhxicon", "\"some.dll\",3")]
 	public void FallbacksGetTheGenericIcon(string fileName, string defaultIcon)
 	{
 		Register(".mhxicon", "mhxicon.file", defaultIcon);

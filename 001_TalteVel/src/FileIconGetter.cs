@@ -28,6 +28,8 @@ namespace TalteVel
         public static extern int GetModuleHandle( //GetModuleHandle API Define
             string lpModuleName
             );
+        [DllImport("User32.dll")]
+        public static extern bool DestroyIcon(IntPtr hIcon); //DestroyIcon API Define
         #endregion
 
         #region Library
@@ -37,6 +39,18 @@ namespace TalteVel
         private static void SetNoIcon(ref Icon icon)
         {
             icon = GetSysIcon(0);
+        }
+        /// <summary>
+        /// Icon.FromHandle does not own the handle, so the Icon returned is a copy with a handle
+        /// of its own and hDle is destroyed. A zero handle gives null.
+        /// </summary>
+        private static Icon OwnedIcon(IntPtr hDle)
+        {
+            if (hDle == IntPtr.Zero)
+                return null;
+            Icon Icn = (Icon)Icon.FromHandle(hDle).Clone();
+            DestroyIcon(hDle);
+            return Icn;
         }
         /// <summary>
         /// 拡張子に基づいたアイコンを取得する
@@ -78,12 +92,14 @@ namespace TalteVel
 
             if (Extkey.GetValue("") == null)
             {
+                Extkey.Close();
                 SetNoIcon(ref smallIcon);
                 SetNoIcon(ref largeIcon);
                 return;
             }
 
             string FTypeStr = Extkey.GetValue("").ToString();
+            Extkey.Close();
 
             // The extension key's default value names a file type, e.g. "txtfile", whose own key
             // holds the DefaultIcon entry; the lookup takes two steps.
@@ -95,7 +111,9 @@ namespace TalteVel
                 return;
             }
 
-            Extkey = Extkey.OpenSubKey("DefaultIcon");
+            RegistryKey FTypeKey = Extkey;
+            Extkey = FTypeKey.OpenSubKey("DefaultIcon");
+            FTypeKey.Close();
             if (Extkey == null)
             {
                 SetNoIcon(ref smallIcon);
@@ -105,12 +123,14 @@ namespace TalteVel
 
             if (Extkey.GetValue("") == null)
             {
+                Extkey.Close();
                 SetNoIcon(ref smallIcon);
                 SetNoIcon(ref largeIcon);
                 return;
             }
 
             string IConStr = Extkey.GetValue("").ToString();
+            Extkey.Close();
             // DefaultIcon usually reads "path,index", e.g. "shell32.dll,3" gives path
             // "shell32.dll" and index 3; a value without a comma falls back to the generic icon.
             string[] Str = IConStr.Split(',');
@@ -123,10 +143,14 @@ namespace TalteVel
                 // Convert.ToInt32 throws on a non-numeric index part, and a path containing a
                 // comma splits into more than two pieces, so only the first two are used.
                 ExtractIconEx(Str[0], Convert.ToInt32((Str[1])), hDleLarge, hDle, 1);
-                // The icons wrap handles from ExtractIconEx; Icon.FromHandle does not take
-                // ownership, so disposing the Icon does not free the handle.
-                smallIcon = Icon.FromHandle(hDle[0]);
-                largeIcon = Icon.FromHandle(hDleLarge[0]);
+                // The icons own copies of the handles from ExtractIconEx, which are destroyed. A
+                // quoted path, or a file holding no icons, gives no handle: the generic icon then.
+                smallIcon = OwnedIcon(hDle[0]);
+                largeIcon = OwnedIcon(hDleLarge[0]);
+                if (smallIcon == null)
+                    SetNoIcon(ref smallIcon);
+                if (largeIcon == null)
+                    SetNoIcon(ref largeIcon);
             }
             else
             {
@@ -147,7 +171,7 @@ namespace TalteVel
             // Icon index 0 of Shell32.dll serves as the generic icon for every fallback path in
             // this class.
             hDle = ExtractIcon(GetModuleHandle(string.Empty), @"Shell32.dll", icNo);
-            Icon Icn = Icon.FromHandle(hDle);
+            Icon Icn = OwnedIcon(hDle);
 
             return Icn;
 
@@ -164,6 +188,7 @@ namespace TalteVel
             Icon smallIconTmp = null;
             Icon largeIconTmp = null;
             GetIconImage(filename, ref largeIconTmp, ref smallIconTmp);
+            smallIconTmp.Dispose();
             return largeIconTmp;
         }
         /// <summary>
@@ -176,6 +201,7 @@ namespace TalteVel
             Icon smallIconTmp = null;
             Icon largeIconTmp = null;
             GetIconImage(filename, ref largeIconTmp, ref smallIconTmp);
+            largeIconTmp.Dispose();
             return smallIconTmp;
         }
     }
