@@ -1,15 +1,27 @@
+using System;
 using System.IO;
 using MHXboxLib;
 using Xunit;
 
 public class DiscImageTests
 {
-	[Fact]
-	public void InfoCountsTheImageAndReadsItsXbe()
+	/// <summary>
+	/// The section length that the xbe's parse reads, 906 bytes after the certificate, may run
+	/// past 4 bytes or be negative.
+	/// </summary>
+	[Theory]
+	[InlineData(8)]
+	[InlineData(-1)]
+	public void InfoCountsTheImageAndReadsItsXbe(int sectionLength)
 	{
-		string game;
+		string game = Tree.MakeGame(Tree.NewFolder());
+		string xbe = Path.Combine(game, "default.xbe");
+		byte[] bytes = File.ReadAllBytes(xbe);
+		BitConverter.GetBytes(sectionLength).CopyTo(bytes, 0x400 + 906);
+		File.WriteAllBytes(xbe, bytes);
+		new XisoCreateClass().CreateXiso(game + ".iso", game);
 		XisoInfoClass info = new XisoInfoClass();
-		info.xisofilename = Tree.MakeImage(out game);
+		info.xisofilename = game + ".iso";
 		info.xbe = true;
 		info.getfileiniso();
 

@@ -24,6 +24,21 @@ public class ExtractToXboxTests
 		}
 	}
 
+	[Fact]
+	public void ExtractToAnXboxThatIsGoneRaisesTheException()
+	{
+		int port;
+		using (XboxFtp ftp = new XboxFtp())
+			port = ftp.Port;
+		string game;
+		string image = Tree.MakeImage(out game);
+		XisoExtractClass extract = new XisoExtractClass();
+
+		extract.ExtractIsoToXBOX(image, "/games/", "Halo", "127.0.0.1", port, "xbox", "xbox");
+
+		Assert.True(extract.ExceptionRaised);
+	}
+
 	[Theory]
 	[InlineData(false)]
 	[InlineData(true)]

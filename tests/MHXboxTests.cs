@@ -211,6 +211,9 @@ public class MHXboxTests
 			Tree.AssertSame(game, Path.Combine(local, "game"));
 			Assert.Equal(Enumerable.Range(1, 8).Select(item => item + "/8"), items);
 			Assert.True(downloads > 2 * once);
+			long before = downloads;
+			xbox.DownloadFile("/game/default.xbe", Path.Combine(local, "third.xbe"));
+			Assert.Equal(before + once, downloads);
 		}
 	}
 

@@ -354,8 +354,14 @@ namespace MHXboxLib
 				throw new Exception("File does not exist.");
 			
 			_client.OnWritingFile+=new WritingFile(Client_OnWritingFile);
-			_client.Put ( fileName, info.Name );
-			_client.OnWritingFile-=new WritingFile(Client_OnWritingFile);
+			try
+			{
+				_client.Put ( fileName, info.Name );
+			}
+			finally
+			{
+				_client.OnWritingFile-=new WritingFile(Client_OnWritingFile);
+			}
 		}
 
 
@@ -549,10 +555,15 @@ namespace MHXboxLib
 		{
 			_client.OnDownloadingFile+=new DownloadingFile(Client_OnDownloadingFile);
 
-			// The local path comes first here.
-			this._client.Get ( saveTo, fileName );
-
-			_client.OnDownloadingFile-=new DownloadingFile(Client_OnDownloadingFile);
+			try
+			{
+				// The local path comes first here.
+				this._client.Get ( saveTo, fileName );
+			}
+			finally
+			{
+				_client.OnDownloadingFile-=new DownloadingFile(Client_OnDownloadingFile);
+			}
 		}
 
 		public override void DownloadDirectory(string path, string saveTo)
@@ -563,9 +574,14 @@ namespace MHXboxLib
 			// The total stays 0, so progress events from this path report 0 as the total.
 			this._uploadingTotalOfItems = 0;
 			this._uploadedItems = 1;
-			DoDownloadDirectory(path, saveTo);
-
-			_client.OnDownloadingFile-=new DownloadingFile(Client_OnDownloadingFile);
+			try
+			{
+				DoDownloadDirectory(path, saveTo);
+			}
+			finally
+			{
+				_client.OnDownloadingFile-=new DownloadingFile(Client_OnDownloadingFile);
+			}
 		}
 
 		private void DoDownloadDirectory(string path, string saveTo)

@@ -477,37 +477,44 @@ namespace MHXboxLib
         public void CreateXiso(string outputFileName, string path)
         {
             items = new MHXisoFileEntryArray();
+            nrOfFiles = 0;
+            nrOfDirectories = 0;
 
             // outpout stream an writer
             xisofs = new FileStream(outputFileName, FileMode.Create, FileAccess.Write);
             xisoWriter = new StreamWriter(xisofs);
 
-            CreateItemsArray(new DirectoryInfo(path), items);
-
-            if (OnStartProcessItem != null)
+            try
             {
-                // Calc number of items
-                GetTotalNumberOfFiles(items, ref nrOfFiles, ref nrOfDirectories);
+                CreateItemsArray(new DirectoryInfo(path), items);
 
-                OnStartProcessItem(1, nrOfFiles + nrOfDirectories);
+                if (OnStartProcessItem != null)
+                {
+                    // Calc number of items
+                    GetTotalNumberOfFiles(items, ref nrOfFiles, ref nrOfDirectories);
+
+                    OnStartProcessItem(1, nrOfFiles + nrOfDirectories);
+                }
+
+                long rootDirSize = GetDirectorySize(items);
+
+                // Write header, returns start sector of data.
+                long currentSector = WriteHeader(rootDirSize);
+
+                // Seek to start of data.
+                xisofs.Seek(currentSector * 2048, SeekOrigin.Begin);
+
+                // ProcessItems increments before reporting, so the first reported item is 1.
+                currentItemNr = 0;
+                ProcessItems(items, currentSector);
             }
-
-            long rootDirSize = GetDirectorySize(items);
-
-            // Write header, returns start sector of data.
-            long currentSector = WriteHeader(rootDirSize);
-
-            // Seek to start of data.
-            xisofs.Seek(currentSector * 2048, SeekOrigin.Begin);
-
-            // ProcessItems increments before reporting, so the first reported item is 1.
-            currentItemNr = 0;
-            ProcessItems(items, currentSector);
-
-            // Write end of stuff...
-            xisoWriter.Flush();
-            xisoWriter.Close();
-            xisofs.Close();
+            finally
+            {
+                // Write end of stuff...
+                xisoWriter.Flush();
+                xisoWriter.Close();
+                xisofs.Close();
+            }
         }
     }
 }

@@ -73,6 +73,8 @@ namespace MHXboxLib
 		public void ExtractIsoToXBOX(string XISOFile, string XBOXDirectory, string GameDirectory, string IP, int Port, string UserName, string Password)
 		{
 			hdd = false;
+			this._boostMode = false;
+			this.externalFTPConnection = false;
 			this.extractiso( XISOFile, XBOXDirectory, GameDirectory, IP, Port, UserName, Password );
 		}
 		private bool FtpUsingBoostMode()
@@ -99,6 +101,7 @@ namespace MHXboxLib
 
 
 			xisofilename = xisofile;
+			FileDirlist.Clear();
 
 			xisofs = new FileStream( xisofile, FileMode.Open, FileAccess.Read );
 			xisoReader = new StreamReader( xisofs );
@@ -130,6 +133,7 @@ namespace MHXboxLib
 				if ( !ssheader.Equals(HEADERDATA) )
 				{
 					System.Console.WriteLine("Error file doesnt appear to be a xbox iso image");
+					xisoReader.Close();
 					return;
 				}
 
@@ -157,6 +161,7 @@ namespace MHXboxLib
 				if ( !ssheader.Equals(HEADERDATA) )
 				{
 					System.Console.WriteLine("Error possible corruption?");
+					xisoReader.Close();
 					return;
 				}
 				fheader = null;
@@ -252,14 +257,14 @@ namespace MHXboxLib
                     }
 					finally
 					{
-                        if (!this.externalFTPConnection)
+                        if ( this.client != null )
+                            this.client.Close();
+
+                        this.client = null;
+                        this.stream = null;
+
+                        if (!this.externalFTPConnection && ftp != null)
                         {
-                            if ( this.client != null )
-                                this.client.Close();
-
-                            this.client = null;
-                            this.stream = null;
-
                             ftp.QuitXbox();
                             ftp = null;
                         }
@@ -435,8 +440,8 @@ namespace MHXboxLib
 
 						xisoReader.BaseStream.Read(buffer, 0, size);
 						binaryFileWriter.Write(buffer, 0 ,size );
-						size -= size; 
 						sendsize += size;
+						size -= size; 
 					}
 				}
 			}
@@ -656,8 +661,8 @@ namespace MHXboxLib
 
 						xisoReader.BaseStream.Read( buffer, 0, size );
 						stream.Write( buffer, 0, size );
-						size -= size;
 						sendsize += size;
+						size -= size;
 					}
 				}
 			}
@@ -676,7 +681,11 @@ namespace MHXboxLib
 							OnWritingFile( cur.fname, (long)sendsize, cur.size );
 
 						if ( bAbort )
+						{
+							transferData.Close();
+							ftp.GetLastReply();
 							return false;
+						}
 
 						size -= block;
 						sendsize += block;
@@ -689,12 +698,16 @@ namespace MHXboxLib
 							OnWritingFile( cur.fname, (long)sendsize, cur.size );
 
 						if ( bAbort )
+						{
+							transferData.Close();
+							ftp.GetLastReply();
 							return false;
+						}
 						
 						xisoReader.BaseStream.Read(buffer, 0, size);
 						transferData.Write( buffer, 0, size );
-						size -= size;
 						sendsize += size;
+						size -= size;
 					}
 				}
 

@@ -60,6 +60,7 @@ namespace MHXboxLib
 				}
 				return true;
 			}	
+			xisoReader.Close();
 			return false;
 		}
 
@@ -101,6 +102,7 @@ namespace MHXboxLib
 				if ( !ssheader.Equals("MICROSOFT*XBOX*MEDIA") )
 				{
 					this.IsAXboxIso = false;
+					xisoReader.Close();
 					return;
 				}
 
@@ -129,6 +131,7 @@ namespace MHXboxLib
 				if ( !ssheader.Equals("MICROSOFT*XBOX*MEDIA") )
 				{
 					System.Console.WriteLine("Error possible corruption");
+					xisoReader.Close();
 					return;
 				}
 				fheader = null;
@@ -321,6 +324,8 @@ namespace MHXboxLib
 			byte[] sectionbyte2   = new byte[4];
 			msStream.Read(sectionbyte2, 0, sectionbyte2.Length);
 			int sectionlength     = (sectionbyte2[3] << 24) + (sectionbyte2[2] << 16) + (sectionbyte2[1] << 8) +  sectionbyte2[0];
+			// A negative length, or one past the end of the file, reads what the file holds.
+			sectionlength         = (int)Math.Max( 0, Math.Min( sectionlength, msStream.Length - msStream.Position ) );
 
 			msStream.Seek( sectionlength, SeekOrigin.Current );			
 
@@ -330,7 +335,7 @@ namespace MHXboxLib
 			// This is the xbe Header. Here is uncompressed !
 
 			
-			MemoryStream pp   = new MemoryStream( sectionbyte2 );
+			MemoryStream pp   = new MemoryStream( sectionlength );
 			pp.Write( headersection, 0, sectionlength );
 
 			pp.Close();
