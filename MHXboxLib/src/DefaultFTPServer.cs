@@ -123,7 +123,6 @@ namespace MHXboxLib
 				int fourthBlock = 0;
 				int fifthBlock = 0;
 				int sixthBlock = 0;
-				int seventhBlock = 0;
 
 				int nameStart = 0;
                 

@@ -318,7 +318,6 @@ namespace MHXboxLib
 
                 xiso.FileNameLength = Convert.ToByte(item.Name.Length);
                 xiso.Attributes = item.Attributes;
-                xiso.FileName = new byte[item.Name.Length];
                 xiso.FileName = Encoding.ASCII.GetBytes(item.Name);
 
                 Console.WriteLine("OffsetDirEntry: " + OffsetDirEntry.ToString());
@@ -397,7 +396,6 @@ namespace MHXboxLib
                 long OffsetFileData = xisofs.Position;
 
                 // Here we write the Node
-                dirTo = new byte[2];
                 dirTo = BitConverter.GetBytes(xiso.LNode);
                 xisofs.Write(dirTo, 0, 2);
                 Console.WriteLine("LNode: " + xiso.LNode.ToString());
@@ -405,8 +403,6 @@ namespace MHXboxLib
                 dirTo = BitConverter.GetBytes(xiso.RNode);
                 xisofs.Write(dirTo, 0, 2);
                 Console.WriteLine("RNode: " + xiso.RNode.ToString());
-
-                dirTo = new byte[4];
 
                 // Here we write the Sector
                 dirTo = BitConverter.GetBytes(xiso.EntrySector);
@@ -426,7 +422,7 @@ namespace MHXboxLib
 
                 // Here we write the length of the filename
                 dirTo = BitConverter.GetBytes((short)xiso.FileNameLength);
-                xisofs.Write(BitConverter.GetBytes((short)xiso.FileNameLength), 0, 1);
+                xisofs.Write(dirTo, 0, 1);
                 Console.WriteLine("FileNameLength: " + xiso.FileNameLength.ToString());
 
                 // Write the filename

@@ -168,14 +168,14 @@ namespace MHXboxLib
                 ssheader = null;
 				if ( hdd )
 				{
-					handlinghdd( dirtablesector*2048, (int)dirtablesector);
+					handlinghdd( dirtablesector*2048, dirtablesector);
 					// go backward if HDD
 					System.IO.Directory.SetCurrentDirectory(@"..");
 				}
 				else
 				{
 					FileDirlist.Add("D," + xboxdir+gamedir);
-					handlingftplist( dirtablesector*2048, (int)dirtablesector,xboxdir+gamedir,xboxdir+gamedir );
+					handlingftplist( dirtablesector*2048, dirtablesector,xboxdir+gamedir,xboxdir+gamedir );
 				}
 
                    
@@ -230,9 +230,7 @@ namespace MHXboxLib
 							}
 						}
 
-						handlingftpdata( dirtablesector*2048, (int)dirtablesector );
-
-						byte[] reply = new byte[256];      			
+						handlingftpdata( dirtablesector*2048, dirtablesector );
 
                         if (this.Aborted)
                         {
@@ -276,7 +274,6 @@ namespace MHXboxLib
 
 
 			// done!
-			long lengt =  xisofs.Length;
 
 			xisoReader.Close();
             xisofs.Close();
@@ -494,10 +491,10 @@ namespace MHXboxLib
 			
 			pint  = new byte[1];	
 			xisoReader.BaseStream.Read(pint, 0, pint.Length);				
-			cur.attribs = (int)pint[0];
+			cur.attribs = pint[0];
 			
 			xisoReader.BaseStream.Read(pint, 0, pint.Length);				
-			cur.fnamelen = (int)pint[0];
+			cur.fnamelen = pint[0];
 
 			pint   = new byte[cur.fnamelen];
 			xisoReader.BaseStream.Read(pint, 0, pint.Length);				
@@ -559,10 +556,10 @@ namespace MHXboxLib
 
 			pint  = new byte[1];
 			xisoReader.BaseStream.Read(pint, 0, pint.Length);				    			
-			cur.attribs = (int)pint[0];
+			cur.attribs = pint[0];
 			
 			xisoReader.BaseStream.Read(pint, 0, pint.Length);				    			
-			cur.fnamelen = (int)pint[0];
+			cur.fnamelen = pint[0];
 
 			pint   = new byte[cur.fnamelen];
 			xisoReader.BaseStream.Read(pint, 0, pint.Length);				
@@ -671,7 +668,6 @@ namespace MHXboxLib
                  
 				ftp.InitPut( cur.fname, false );  
 				BinaryWriter transferData = new BinaryWriter( ftp.GetDataStream() );
-				byte[] tmpBuf = new byte[512];
 				
 				while ( size > 0 )
 				{ 

@@ -138,13 +138,13 @@ namespace MHXboxLib
 	            ssheader = null;
 				// all parsed, start getting the files expanded on the HDD.
 
-				countfileiniso( dirtablesector*2048, (int)dirtablesector );
+				countfileiniso( dirtablesector*2048, dirtablesector );
 			}
 
 			// get the upper limit!
 			isosizebytes         = xisofs.Length/1024 ;
 			isosize              = xisofs.Length;
-			isosize              = isosize = isosize>>20;
+			isosize              = isosize>>20;
 
 			xisoReader.Close();
 			xisofs.Close();
@@ -182,7 +182,7 @@ namespace MHXboxLib
 
 			pint   = new byte[cur.FileNameLength];
 			xisoReader.BaseStream.Read(pint, 0, pint.Length);
-			cur.FileNameString = Encoding.ASCII.GetString( pint, 0, (int)cur.FileNameLength);
+			cur.FileNameString = Encoding.ASCII.GetString( pint, 0, cur.FileNameLength);
 			pint   = null;
 
 			if (cur.Attributes == 0x10)
@@ -251,14 +251,13 @@ namespace MHXboxLib
 			xisoReader.BaseStream.Seek( prevFilePos+position, SeekOrigin.Begin );
 
 			XBECertificate cert = new XBECertificate();	
-			int rawsize            = Marshal.SizeOf( cert );
             
 			buffer                 = new byte[Marshal.SizeOf( cert )];
 			xisoReader.BaseStream.Read( buffer, 0, buffer.Length);	          
             
-			int tempggsize         = buffer.Length;
-			IntPtr i               = Marshal.AllocHGlobal( tempggsize );
-			Marshal.Copy(buffer,0,i,tempggsize);
+			int certSize           = buffer.Length;
+			IntPtr i               = Marshal.AllocHGlobal( certSize );
+			Marshal.Copy(buffer,0,i,certSize);
 			cert                   = (XBECertificate) Marshal.PtrToStructure( i, typeof(XBECertificate)  );
 			Marshal.FreeHGlobal(i);
 

@@ -142,7 +142,7 @@ namespace TalteVel
             {
                 // Convert.ToInt32 throws on a non-numeric index part, and a path containing a
                 // comma splits into more than two pieces, so only the first two are used.
-                ExtractIconEx(Str[0], Convert.ToInt32((Str[1])), hDleLarge, hDle, 1);
+                ExtractIconEx(Str[0], Convert.ToInt32(Str[1]), hDleLarge, hDle, 1);
                 // The icons own copies of the handles from ExtractIconEx, which are destroyed. A
                 // quoted path, or a file holding no icons, gives no handle: the generic icon then.
                 smallIcon = OwnedIcon(hDle[0]);
